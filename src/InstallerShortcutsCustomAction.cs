@@ -90,12 +90,14 @@ namespace CreateInstallerShortcuts
         // override Uninstall from System.Configuration.Install.Installer
         [SecurityPermission(SecurityAction.Demand)]
         public override void Uninstall(IDictionary savedState) {
-            // Only the first process named PriviriaControl is killed; other instances keep
-            // running, and Kill does not wait for the process to exit before the shortcuts are
-            // removed.
+            // Every process named PriviriaControl is killed and waited for, so that none keeps
+            // running or holds its files once the uninstall goes on.
             if (IsPriviriaRunning()) {
                 Process[] procs = Process.GetProcessesByName("PriviriaControl");
-                procs[0].Kill();
+                foreach (Process proc in procs) {
+                    proc.Kill();
+                    proc.WaitForExit();
+                }
             }
             base.Uninstall(savedState);
 
@@ -114,13 +116,12 @@ namespace CreateInstallerShortcuts
                 if (Directory.Exists(remainder)) {
                     Directory.Delete(remainder);
                 }
-                // Walks ShortCutPath from its deepest segment upward, stripping each segment name
-                // from the folder path. Replace removes every occurrence of that name, so a
-                // segment matching text elsewhere in the path changes other parts too. Deletion
+                // Walks ShortCutPath from its deepest segment upward, one parent folder for each
+                // segment above it, so the Programs folder itself is never removed. Deletion
                 // stops at the first folder that is not empty, because Directory.Delete throws
                 // IOException and the catch ends the loop.
-                foreach (var part in splitTheString.Reverse()) {
-                    string parent = remainder.Replace(part, String.Empty);
+                foreach (var part in splitTheString.Skip(1).Reverse()) {
+                    string parent = remainder = Path.GetDirectoryName(remainder);
                     if (Directory.Exists(parent)) { 
                         Directory.Delete(parent);
                     }

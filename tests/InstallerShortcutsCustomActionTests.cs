@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Configuration.Install;
+using System.Diagnostics;
 using System.IO;
 using Xunit;
 
@@ -22,11 +23,11 @@ namespace CreateInstallerShortcuts.Tests
         }
 
         // As the setup does: a Context whose Parameters it fills, then Install and Commit.
-        InstallerShortcutsCustomAction Installed(string desktopShortcut = null) {
+        InstallerShortcutsCustomAction Installed(string desktopShortcut = null, string shortCutPath = "Acme/Tools") {
             InstallerShortcutsCustomAction action = new InstallerShortcutsCustomAction();
             action.Context = new InstallContext();
             action.Context.Parameters["assemblypath"] = Path.Combine(installDir, "CreateInstallerShortcuts.dll");
-            action.Context.Parameters["ShortCutPath"] = "Acme/Tools";
+            action.Context.Parameters["ShortCutPath"] = shortCutPath;
             action.Context.Parameters["ShortCutCaption"] = "Control";
             action.Context.Parameters["ShortCutIcon"] = "app.ico";
             action.Context.Parameters["HELPFILE"] = "Manual.chm";
@@ -68,12 +69,23 @@ namespace CreateInstallerShortcuts.Tests
             Assert.True(File.Exists(Shortcut("Programs", "Acme", "Tools", "Control.lnk")));
         }
 
+        // A program named PriviriaControl that runs until it is killed.
+        Process StartPriviriaControl() {
+            string program = Path.Combine(installDir, "PriviriaControl");
+            if (!File.Exists(program)) {
+                File.Copy("/bin/sleep", program);
+            }
+            return Process.Start(program, "600");
+        }
+
         [Fact]
-        public void Uninstall_RemovesShortcutsAndEmptiedFolders() {
-            InstallerShortcutsCustomAction action = Installed();
+        public void Uninstall_StopsEveryInstanceAndRemovesShortcutsAndEmptiedFolders() {
+            Process[] running = { StartPriviriaControl(), StartPriviriaControl() };
+            InstallerShortcutsCustomAction action = Installed(shortCutPath: "Acme/Suite/Tools");
 
             action.Uninstall(null);
 
+            Assert.All(running, process => Assert.True(process.WaitForExit(10000)));
             Assert.False(File.Exists(Shortcut("Desktop", "Control.lnk")));
             Assert.False(Directory.Exists(Shortcut("Programs", "Acme")));
             Assert.True(Directory.Exists(Shortcut("Programs")));
