@@ -33,7 +33,7 @@ namespace CreateInstallerShortcuts
                 // any other true value still targets the current user.
                 object folder = (Context.IsParameterTrue(AllUsersParam)) && (Context.Parameters[AllUsersParam] == "1") ? "AllUsersDesktop" : "Desktop";
                 return (string)shell.SpecialFolders.Item(
-                        ref folder) + "\\" + Context.Parameters[ShortcutCaption] + ".lnk"; ;
+                        ref folder) + "\\" + Context.Parameters[ShortcutCaption] + ".lnk";
             }
         }
 
@@ -160,7 +160,7 @@ namespace CreateInstallerShortcuts
             // folder holding PriviriaControl.exe.
             string installDir = Context.Parameters["assemblypath"];
             string installDirOnly = Path.GetDirectoryName(installDir);
-            string targetFile = System.IO.Path.Combine(installDirOnly, "PriviriaControl.exe");
+            string targetFile = Path.Combine(installDirOnly, "PriviriaControl.exe");
             IWshShortcut shortcut = (IWshShortcut)shell.CreateShortcut(DesktopShortCut);
             shortcut.Description = Context.Parameters[ShortcutCaption];
             if (!string.IsNullOrEmpty(Context.Parameters[ShortcutIcon])) {
@@ -175,7 +175,7 @@ namespace CreateInstallerShortcuts
         void CreateStartMenuAppShortcut(WshShell shell) { 
             string installDir = Context.Parameters["assemblypath"];
             string installDirOnly = Path.GetDirectoryName(installDir);
-            string targetFile = System.IO.Path.Combine(installDirOnly, "PriviriaControl.exe");
+            string targetFile = Path.Combine(installDirOnly, "PriviriaControl.exe");
 
             // The Start-menu subfolder named by ShortCutPath must exist before Save, otherwise the
             // shortcut cannot be written.
@@ -194,7 +194,7 @@ namespace CreateInstallerShortcuts
         void CreateStartMenuHelpFileShortcut(WshShell shell) {
             string installDir = Context.Parameters["assemblypath"];
             string installDirOnly = Path.GetDirectoryName(installDir);
-            string targetFile = System.IO.Path.Combine(installDirOnly, Context.Parameters[HelpFile]);
+            string targetFile = Path.Combine(installDirOnly, Context.Parameters[HelpFile]);
             // The help shortcut is made only when the help file is present in the install folder,
             // so a missing file is skipped silently.
             if (File.Exists(targetFile)) {
