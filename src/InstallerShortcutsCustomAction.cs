@@ -107,10 +107,10 @@ namespace CreateInstallerShortcuts
             DeleteShortCut(ProgramsShortCut);
             DeleteShortCut(HelpFileShortCut);
 
-            string fullPath = Context.Parameters["ShortCutPath"];
+            string shortCutPath = Context.Parameters["ShortCutPath"];
             // Splitting on the platform separator means ShortCutPath must use backslashes; a null
             // ShortCutPath throws here before any folder cleanup.
-            string[] splitTheString = fullPath.Split(Path.DirectorySeparatorChar);
+            string[] segments = shortCutPath.Split(Path.DirectorySeparatorChar);
             try {
                 string remainder = Path.GetDirectoryName(ProgramsShortCut);
                 if (Directory.Exists(remainder)) {
@@ -120,7 +120,7 @@ namespace CreateInstallerShortcuts
                 // segment above it, so the Programs folder itself is never removed. Deletion
                 // stops at the first folder that is not empty, because Directory.Delete throws
                 // IOException and the catch ends the loop.
-                foreach (var part in splitTheString.Skip(1).Reverse()) {
+                foreach (var part in segments.Skip(1).Reverse()) {
                     string parent = remainder = Path.GetDirectoryName(remainder);
                     if (Directory.Exists(parent)) { 
                         Directory.Delete(parent);
